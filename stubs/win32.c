@@ -120,11 +120,14 @@ uint32_t RegisterWindowMessageW(const WCHAR *name)
 	return 0xC000 + i;
 }
 
-/* Waits for the next typed line while a menu or dialog is up: the chosen number, 0 for none. */
-static int choose(int n)
+/* Shows a menu or dialog and waits for the next typed line: the chosen number, 0 for none. */
+static int choose(int n, const char *shown)
 {
 	pthread_mutex_lock(&lk);
 	asking = 1;
+	pthread_mutex_unlock(&lk);
+	say("%s", shown);
+	pthread_mutex_lock(&lk);
 	while (asking && !input_ended) pthread_cond_wait(&cv, &lk);
 	int k = asking ? 0 : answer;
 	asking = 0;
@@ -259,8 +262,7 @@ int TrackPopupMenuEx(MENU *menu, uint32_t flags, int x, int y, HANDLE hwnd, void
 	char line[MAX * 132] = "menu:";
 	for (int i = 0; i < menu->n; i++)
 		sprintf(line + strlen(line), "%s %d %s", i ? " |" : "", i + 1, menu->text[i]);
-	say("%s", line);
-	int k = choose(menu->n);
+	int k = choose(menu->n, line);
 	if (k) PostMessageW(hwnd, WM_COMMAND, menu->ids[k - 1], 0);
 	return 1;
 }
@@ -279,8 +281,7 @@ int TaskDialogIndirect(const TASKDIALOGCONFIG *c, int *button, int *radio, int *
 		U8(c->pszMainInstruction, b), U8(c->pszContent, d));
 	for (uint32_t i = 0; i < c->cButtons; i++)
 		snprintf(line + strlen(line), sizeof line - strlen(line), " [%u %s]", i + 1, U8(c->pButtons[i].pszButtonText, a));
-	say("%s", line);
-	int k = c->cButtons >= 2 ? choose(c->cButtons) : c->cButtons;
+	int k = c->cButtons >= 2 ? choose(c->cButtons, line) : (say("%s", line), c->cButtons);
 	if (button) *button = k ? c->pButtons[k - 1].nButtonID : IDCANCEL;
 	return 0; /* S_OK */
 }
