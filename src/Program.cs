@@ -417,6 +417,8 @@ internal sealed class Tray : IDisposable
 				return IntPtr.Zero;
 			case Native.WM_CLOSE:
 			case Native.WM_ENDSESSION:
+				// WM_ENDSESSION with wParam zero means the shutdown was cancelled and the session goes on.
+				if (msg == Native.WM_ENDSESSION && wParam == IntPtr.Zero) return IntPtr.Zero;
 				Log.Write($"Fenster-Nachricht {msg:X} empfangen (WM_CLOSE/WM_ENDSESSION) — Starter endet");
 				Native.PostQuitMessage(0);
 				return IntPtr.Zero;
@@ -497,11 +499,11 @@ internal sealed class Tray : IDisposable
 			try
 			{
 				// After a failed reset the server is started again anyway, so monitoring does not
-				// stay off.
+				// stay off; if that fails too, the end of the server is reported below.
 				_server = ServerControl.StartDetached(false);
 				WatchServer();
 				MarkRunning();
-			} catch { }
+			} catch (Exception neustart) { Log.Write("Neustart nach fehlgeschlagener Ruecksetzung fehlgeschlagen: " + neustart); }
 			Native.TaskDialogInfo(_hwnd,
 				Localizer.T("Zurücksetzen fehlgeschlagen", "Reset failed", "リセットに失敗しました"),
 				ex.Message,
@@ -513,6 +515,8 @@ internal sealed class Tray : IDisposable
 			Thread.Sleep(1000);
 			_resetLaeuft = false;
 			Log.Write("Ruecksetzung abgeschlossen, normale Wache wieder aktiv");
+			// A server that is not running now (its restart failed) ends the launcher as a server's end does.
+			if (_server.HasExited) Native.PostMessageW(_hwnd, Native.WM_SERVER_GONE, IntPtr.Zero, IntPtr.Zero);
 		}
 	}
 
