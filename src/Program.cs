@@ -269,7 +269,7 @@ internal sealed class Tray : IDisposable
 		// Explorer broadcasts this message after it restarts, and the icon has to be added again
 		// then.
 		_taskbarCreated = Native.RegisterWindowMessageW("TaskbarCreated");
-		var instanz = Native.GetModuleHandleW(null!);
+		var instanz = Native.GetModuleHandleW(null);
 		Native.ExtractIconExW(Environment.ProcessPath ?? "", 0, out var gross, out var klein, 1);
 		_icon = klein != IntPtr.Zero ? klein : gross;
 		var klasse = new Native.WNDCLASSEXW
