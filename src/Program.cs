@@ -56,12 +56,12 @@ internal static class Program
 			Ui.OpenDashboard();
 			var laufenderServer = ServerControl.FindOwnServerInThisSession();
 			if (laufenderServer is null) return 0;
-			using var trayAnZweitInstanz = new Tray(laufenderServer);
-			trayAnZweitInstanz.Notify(Localizer.T(
+			using var trayAmLaufendenServer = new Tray(laufenderServer);
+			trayAmLaufendenServer.Notify(Localizer.T(
 				"Die Überwachung läuft bereits — das Dashboard ist geöffnet.",
 				"Monitoring is already running — the dashboard is open.",
 				"監視はすでに動作中です。ダッシュボードを開きました。"));
-			return trayAnZweitInstanz.RunMessageLoop();
+			return trayAmLaufendenServer.RunMessageLoop();
 		}
 		if (!File.Exists(Paths.ServerExe))
 		{
@@ -299,10 +299,10 @@ internal sealed class Tray : IDisposable
 
 	private void AddIcon()
 	{
-		var altGuid = NewIconData(0);
+		var altesSymbol = NewIconData(0);
 		// An icon left under the same GUID by an earlier process would make NIM_ADD fail, so it is
 		// removed first.
-		Native.Shell_NotifyIconW(Native.NIM_DELETE, ref altGuid);
+		Native.Shell_NotifyIconW(Native.NIM_DELETE, ref altesSymbol);
 		// If adding with the GUID fails, the icon falls back to uID identification for the rest of
 		// the run; NewIconData reads _useGuid, so later updates match the added icon.
 		if (_useGuid && TryAdd(withGuid: true)) return;
